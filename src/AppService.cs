@@ -31,6 +31,12 @@ namespace SMEVService
             _smevConfig = smevConfig;
         }
 
+        public Task StartAsync(CancellationToken cancellationToken)
+        {
+            _executingTask = Task.Run(StartService);
+            return _executingTask;
+        }
+
         public async Task StopAsync(CancellationToken cancellationToken)
         {
             // If nothing is running, there is nothing to stop or wait for.
