@@ -32,7 +32,6 @@ namespace SMEVService
                     // The file is optional and reloaded on change, so a missing appsettings.json
                     // still lets the host start with empty settings.
                     config.AddJsonFile("appsettings.json", true, true);
-                    config.Build();
                 })
                 .ConfigureServices((hostContext, services) =>
                 {
