@@ -28,7 +28,7 @@ namespace SMEVService
                 .CreateDefaultBuilder()
                 .ConfigureAppConfiguration((hostingContext, config) =>
                 {
-                    config.SetBasePath(@"" + assemblyLocation + "");
+                    config.SetBasePath(assemblyLocation);
                     // The file is optional and reloaded on change, so a missing appsettings.json
                     // still lets the host start with empty settings.
                     config.AddJsonFile("appsettings.json", true, true);
@@ -76,7 +76,7 @@ namespace SMEVService
                     // SmevConfig paths are needed here before services exist.
                     var configuration = new ConfigurationBuilder();
 
-                    configuration.SetBasePath(@"" + assemblyLocation + "");
+                    configuration.SetBasePath(assemblyLocation);
                     configuration.AddJsonFile("appsettings.json", true, true);
                     var configurationRoot = configuration.Build();
 
