@@ -70,7 +70,7 @@ namespace SMEVService
                     string errorsPath;
                     string logPath;
 
-                    var isLoggerConfiguration = hostingContext.Configuration.GetSection("Serilog");
+                    var serilogSection = hostingContext.Configuration.GetSection("Serilog");
 
                     // Logging is configured from a separate build of the same file, because the
                     // SmevConfig paths are needed here before services exist.
@@ -90,7 +90,7 @@ namespace SMEVService
                     errorsPath = string.IsNullOrEmpty(smevConfig.ErrorsPath) ? "Errors" : smevConfig.ErrorsPath;
 
                     var log = "";
-                    if (isLoggerConfiguration.Exists())
+                    if (serilogSection.Exists())
                     {
                         //Для логирования используется конфигурационный файл
                         loggerConfiguration.ReadFrom.Configuration(configurationRoot, "Serilog");
